@@ -96,6 +96,33 @@ public partial class MainWindow : Window
                 Color = global::Avalonia.Media.Color.FromUInt32(4280110808u)
             };
         }
+
+        public static object BuildMutedBrush(global::System.IServiceProvider serviceProvider)
+        {
+            return new global::Avalonia.Media.SolidColorBrush
+            {
+                Color = global::Avalonia.Media.Color.FromUInt32(4287931320u)
+            };
+        }
+    }
+
+    /// <summary>
+    /// Registers the builders under the keys that the other windows give the same colours.
+    /// </summary>
+    private void InitializeResources()
+    {
+        var resources = (ResourceDictionary)Resources;
+        resources.AddDeferred("BgPage", BrushFactory.BuildSlateBrush);
+        resources.AddDeferred("BgPanel", BrushFactory.BuildCharcoalBrush);
+        resources.AddDeferred("BgSubPanel", BrushFactory.BuildMidnightBrush);
+        resources.AddDeferred("BgCard", BrushFactory.BuildSlateBrushCopy);
+        resources.AddDeferred("StrokeSoft", BrushFactory.BuildNavyBrush);
+        resources.AddDeferred("StrokeLight", BrushFactory.BuildSlateGrayBrush);
+        resources.AddDeferred("TxtPrimary", BrushFactory.BuildWhiteBrush);
+        resources.AddDeferred("TxtSecondary", BrushFactory.BuildLightGrayBrush);
+        resources.AddDeferred("TxtMuted", BrushFactory.BuildMutedBrush);
+        resources.AddDeferred("AccentBlue", BrushFactory.BuildBlueBrush);
+        resources.AddDeferred("AccentBlueSoft", BrushFactory.BuildDeepBlueBrush);
     }
 
     /// <summary>

@@ -100,6 +100,7 @@ public partial class MainWindow : Window
         Background = SolidBrush(0xFF0F172A);
         Title = "FD2 Test Utility v26.07.13";
 
+        InitializeResources();
         InitializeStyles();
 
         var root = new Grid { ColumnDefinitions = new ColumnDefinitions("420,*") };
