@@ -275,7 +275,8 @@ class DiagPort:
         tty.setraw(slave)
         name = os.ttyname(slave)
         os.close(slave)
-        if os.path.lexists(link):
+        # Only an earlier link is replaced; a real device at LINK makes symlink() fail.
+        if os.path.islink(link):
             os.unlink(link)
         os.symlink(name, link)
         self.reset()
