@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private Services.PccFramedService? pccService;
     private Services.TransportHelper? transport;
     private Services.FdCfTextService? fdService;
-    private CustomPriceResult currentPrice = new() { CreditPrice = 1.239m, CashPrice = 1.239m, PriceDecimals = 3 };
+    private CustomPriceResult currentPrice = new() { CreditPrice = 1.239m, CashPrice = 1.239m };
     private string? lastTankConfiguration;
 
     public MainWindow()
