@@ -50,7 +50,7 @@ public sealed class FdCfTextService
         if (c[0] == 'J') return TranslatePccJToFd(c);
 
         // A{FP}{HOSE}{MODE}{LIMIT6}
-        if (c[0] == 'A') return TranslatePccAToFd(c);
+        if (c[0] == 'A' && !c.StartsWith("AUTH")) return TranslatePccAToFd(c);
 
         // D/C/N/B mapping to FD verbs (FP-based)
         if (c[0] == 'D' && c.Length >= 3) return SendCFBlock("RESUME", "FuelingPosition", c.Substring(1, 2));
@@ -147,7 +147,7 @@ public sealed class FdCfTextService
     private string TranslatePccAToFd(string upper)
     {
         // A{FP2}{HOSE1}{MODE}{LIMIT6}
-        if (upper.Length < 17)
+        if (upper.Length < 11)
             return "Error=SYSTEM_INVALID_DATA\r\nCode=2\r\nMessage=Malformed A command\r\n";
 
         var fp = upper.Substring(1, 2);

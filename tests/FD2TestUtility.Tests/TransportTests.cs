@@ -85,6 +85,16 @@ public class TransportTests
         window.Click("BtnAuthorize");
         Assert.Contains("Result=OK\r\nCommand=AUTHORIZE", window.Rx());
 
+        window.Click("BtnCustom");
+        var custom = window.Dialog<CustomCommandWindow>();
+        foreach (var command in new[] { "AUTH01", "A0112000500" })
+        {
+            custom.Find<TextBox>("CommandBox").Text = command;
+            custom.Click("SendButton");
+            Assert.Contains("Result=OK\r\nCommand=AUTHORIZE", custom.Find<TextBox>("ResponseBox").Text);
+        }
+        custom.CloseDialog();
+
         window.Find<RadioButton>("RbPcc").IsChecked = true;
         window.Click("BtnReadGradeUnitPrice");
         Assert.Equal("001239001239", window.Rx());
