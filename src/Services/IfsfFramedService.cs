@@ -23,8 +23,7 @@ public sealed class IfsfFramedService
         {
             var request = BuildIfsfMessage(xml, 1); // MD5
             var response = transport.SendReceive(request);
-            // An empty reply and any failure both yield an empty queue, so callers cannot tell
-            // them apart.
+            // An empty reply yields an empty queue; a failure reaches the caller.
             if (string.IsNullOrEmpty(response)) return new Queue<string>();
             // The reply string is re-encoded as UTF-8 bytes before unframing.
             var message = Utils.ConvertHexStringToByteArray(Utils.ByteArrayToHexString(Encoding.UTF8.GetBytes(response)));
@@ -32,7 +31,7 @@ public sealed class IfsfFramedService
         }
         catch
         {
-            return new Queue<string>();
+            throw;
         }
     }
 
@@ -77,7 +76,10 @@ public sealed class IfsfFramedService
                 q.Enqueue(text);
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            throw new FormatException("Malformed IFSF reply: " + ex.Message, ex);
+        }
         return q;
     }
 }
