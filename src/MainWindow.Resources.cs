@@ -1,4 +1,6 @@
+using System;
 using Avalonia.Controls;
+using Avalonia.Media;
 
 namespace FD2TestUtility;
 public partial class MainWindow : Window
@@ -12,27 +14,27 @@ public partial class MainWindow : Window
         /// <summary>
         /// Color.FromUInt32 reads the value as packed ARGB, with alpha in the top byte.
         /// </summary>
-        public static object BuildSlateBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildSlateBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4279179050u)
+                Color = Color.FromUInt32(0xFF0F172A)
             };
         }
 
-        public static object BuildCharcoalBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildCharcoalBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4279310375u)
+                Color = Color.FromUInt32(0xFF111827)
             };
         }
 
-        public static object BuildMidnightBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildMidnightBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4279640375u)
+                Color = Color.FromUInt32(0xFF162137)
             };
         }
 
@@ -40,68 +42,68 @@ public partial class MainWindow : Window
         /// Uses the same value as BuildSlateBrush but builds a separate brush, so changing either
         /// colour leaves the other as it is.
         /// </summary>
-        public static object BuildSlateBrushCopy(global::System.IServiceProvider serviceProvider)
+        public static object BuildSlateBrushCopy(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4279179050u)
+                Color = Color.FromUInt32(0xFF0F172A)
             };
         }
 
-        public static object BuildNavyBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildNavyBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4280496199u)
+                Color = Color.FromUInt32(0xFF233047)
             };
         }
 
-        public static object BuildSlateGrayBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildSlateGrayBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4281549141u)
+                Color = Color.FromUInt32(0xFF334155)
             };
         }
 
-        public static object BuildWhiteBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildWhiteBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
                 // uint.MaxValue sets all four channels to 255, giving fully opaque white.
-                Color = global::Avalonia.Media.Color.FromUInt32(uint.MaxValue)
+                Color = Color.FromUInt32(uint.MaxValue)
             };
         }
 
-        public static object BuildLightGrayBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildLightGrayBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4293257195u)
+                Color = Color.FromUInt32(0xFFE5E7EB)
             };
         }
 
-        public static object BuildBlueBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildBlueBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4280640491u)
+                Color = Color.FromUInt32(0xFF2563EB)
             };
         }
 
-        public static object BuildDeepBlueBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildDeepBlueBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4280110808u)
+                Color = Color.FromUInt32(0xFF1D4ED8)
             };
         }
 
-        public static object BuildMutedBrush(global::System.IServiceProvider serviceProvider)
+        public static object BuildMutedBrush(IServiceProvider serviceProvider)
         {
-            return new global::Avalonia.Media.SolidColorBrush
+            return new SolidColorBrush
             {
-                Color = global::Avalonia.Media.Color.FromUInt32(4287931320u)
+                Color = Color.FromUInt32(0xFF94A3B8)
             };
         }
     }
