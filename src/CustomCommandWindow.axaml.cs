@@ -1,9 +1,7 @@
 using System;
-using System.IO.Ports;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using FD2TestUtility.Models;
-using FD2TestUtility.Services;
 
 namespace FD2TestUtility;
 

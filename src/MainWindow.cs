@@ -1,18 +1,12 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using FD2TestUtility.Services;
 using System;
-using System.Buffers.Text;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using System.Timers;
-using Timer = System.Timers.Timer;
 
 namespace FD2TestUtility;
 
@@ -126,7 +120,7 @@ public partial class MainWindow : Window
         BtnHelp.Click += BtnHelp_Click;
     }
 
-    private void Protocol_Checked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void Protocol_Checked(object? sender, RoutedEventArgs e)
     {
         if (sender is not RadioButton rb)
             return;
@@ -157,7 +151,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Transport_Checked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void Transport_Checked(object? sender, RoutedEventArgs e)
     {
         if (sender is not RadioButton rb || rb.IsChecked != true)
             return;
@@ -186,7 +180,7 @@ public partial class MainWindow : Window
         Services.TestUtilityLog.Info("UI", "transport changed " + GetTransportSummary());
     }
 
-    private void RefreshOmegaJrDevices_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => RefreshOmegaJrDevices();
+    private void RefreshOmegaJrDevices_Click(object? sender, RoutedEventArgs e) => RefreshOmegaJrDevices();
 
     /// <summary>
     /// Keeps the previously chosen port when it still exists, matching case-insensitively.
