@@ -18,20 +18,13 @@ public sealed class IfsfFramedService
 
     public Queue<string> SendIfsf(string xml)
     {
-        try
-        {
-            var request = BuildIfsfMessage(xml, 1); // MD5
-            var response = transport.SendReceive(request);
-            // An empty reply yields an empty queue; a failure reaches the caller.
-            if (string.IsNullOrEmpty(response)) return new Queue<string>();
-            // The reply string is re-encoded as UTF-8 bytes before unframing.
-            var message = Utils.ConvertHexStringToByteArray(Utils.ByteArrayToHexString(Encoding.UTF8.GetBytes(response)));
-            return EnqueueReceivedData(message);
-        }
-        catch
-        {
-            throw;
-        }
+        var request = BuildIfsfMessage(xml, 1); // MD5
+        var response = transport.SendReceive(request);
+        // An empty reply yields an empty queue; a failure reaches the caller.
+        if (string.IsNullOrEmpty(response)) return new Queue<string>();
+        // The reply string is re-encoded as UTF-8 bytes before unframing.
+        var message = Encoding.UTF8.GetBytes(response);
+        return EnqueueReceivedData(message);
     }
 
     private byte[] BuildIfsfMessage(string message, int encryptionType)
