@@ -8,7 +8,7 @@ public partial class PriceSignTestWindow:Window
 {
 readonly Func<string,bool,bool,string>send;
 readonly Func<string,string>render;
-public PriceSignTestWindow():this((_,__,___)=>string.Empty,v=>v){}
+public PriceSignTestWindow():this((_,_,_)=>string.Empty,v=>v){}
 public PriceSignTestWindow(Func<string,bool,bool,string>send,Func<string,string>render)
 {InitializeComponent();this.send=send;this.render=render;
 // Line and decimals each occupy one character in the *H command, so both lists stay single-digit.
